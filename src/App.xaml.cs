@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace MultiViewApp;
+
+public partial class App : Application
+{
+}
