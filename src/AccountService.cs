@@ -69,9 +69,9 @@ public sealed class AccountService
                 // end; clearing below must come after this.
                 using var _ = await _http.PostAsJsonAsync("logout.php", new { });
             }
-            catch (HttpRequestException)
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
             {
-                // Se elimina la sesión local aunque el servidor no esté disponible.
+                // Se elimina la sesión local aunque el servidor no esté disponible o no responda.
             }
         }
 

@@ -80,6 +80,8 @@ public partial class AccountWindow : Window
             if (_registerMode)
             {
                 await _accounts.RegisterAsync(txtName.Text.Trim(), email, password);
+                // The account now exists, so a retry after a failed login must sign in, not register.
+                SwitchMode_Click(sender, e);
             }
 
             // Runs after a successful register too, because RegisterAsync leaves the service
@@ -89,7 +91,7 @@ public partial class AccountWindow : Window
             txtPassword.Clear();
             ShowCurrentState();
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             ShowError("No se pudo conectar con PeldeVel. Confirma que Apache y MariaDB estén iniciados.");
         }
@@ -99,8 +101,7 @@ public partial class AccountWindow : Window
         }
         finally
         {
-            // Restores the button label from _registerMode, so after a register-then-login it
-            // still reads "Crear cuenta" though the form is hidden.
+            // Restores the button label from _registerMode.
             SetBusy(false);
         }
     }

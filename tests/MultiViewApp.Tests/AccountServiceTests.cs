@@ -1,22 +1,46 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Reflection;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace MultiViewApp.Tests;
 
 /// <summary>Starts the stand-in account server on localhost port 80, the address AccountService names.</summary>
-public sealed class AccountServer : WebApplicationFactory<Program>
+public sealed class AccountServer : WebApplicationFactory<Program>, IStartupFilter
 {
+    /// <summary>While set, the server takes each request and never answers it.</summary>
+    public bool Silent { get; set; }
+
     public AccountServer()
     {
         UseKestrel(80);
         StartServer();
     }
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder) =>
+        builder.ConfigureServices(services => services.AddSingleton<IStartupFilter>(this));
+
+    public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next) => app =>
+    {
+        app.Use(async (context, answer) =>
+        {
+            if (Silent)
+            {
+                await Task.Delay(Timeout.Infinite, context.RequestAborted);
+            }
+
+            await answer();
+        });
+        next(app);
+    };
 }
 
-public class AccountServiceTests : IClassFixture<AccountServer>
+public class AccountServiceTests(AccountServer server) : IClassFixture<AccountServer>
 {
     private const string Password = "contraseña-segura";
 
@@ -81,5 +105,31 @@ public class AccountServiceTests : IClassFixture<AccountServer>
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
         using var response = await http.PostAsync("logout.php", JsonContent.Create(new { }));
         Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+    }
+
+    [Fact]
+    public async Task LogoutClearsTheSessionWhenTheServerDoesNotAnswer()
+    {
+        var accounts = new AccountService();
+        // A shorter wait than HttpClient's default 100 seconds; it must be set before any request.
+        var http = (HttpClient)typeof(AccountService)
+            .GetField("_http", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(accounts)!;
+        http.Timeout = TimeSpan.FromSeconds(5);
+        var email = NewEmail();
+        await accounts.RegisterAsync("María", email, Password);
+        await accounts.LoginAsync(email, Password);
+
+        server.Silent = true;
+        try
+        {
+            await accounts.LogoutAsync();
+        }
+        finally
+        {
+            server.Silent = false;
+        }
+
+        Assert.False(accounts.IsSignedIn);
+        Assert.Null(accounts.SessionToken);
     }
 }
