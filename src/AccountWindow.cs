@@ -81,7 +81,9 @@ public partial class AccountWindow : Window
             {
                 await _accounts.RegisterAsync(txtName.Text.Trim(), email, password);
                 // The account now exists, so a retry after a failed login must sign in, not register.
+                // Switching resets the button label, so the busy state is shown again for the login.
                 SwitchMode_Click(sender, e);
+                SetBusy(true);
             }
 
             // Runs after a successful register too, because RegisterAsync leaves the service
